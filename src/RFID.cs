@@ -61,8 +61,8 @@ namespace IOT.RFID.Serial {
         protected override void Dispose(bool disposing) {
             if (disposing) {
                 if (this.IsOpen) {
-                    Write(SingleReadMode, 0, SingleReadMode.Length);
                     if (!isClosing) {
+                        Write(SingleReadMode, 0, SingleReadMode.Length);
                         isClosing = true;
                         this.Close();
                     }
