@@ -349,7 +349,7 @@ namespace IOT.RFID.USB {
 
         /// <summary>
         /// The timer is stopped while polling so that a slow native call cannot overlap the next
-        /// tick. It is restarted afterwards, even if the poll finds no change.
+        /// tick. It is restarted afterwards while still connected, even if the poll finds no change.
         /// </summary>
         void CardCheckTimer_Elapsed(object sender, ElapsedEventArgs e) {
             CardCheckTimer.Enabled = false;
@@ -367,7 +367,7 @@ namespace IOT.RFID.USB {
                 }
                 OnCardChanged();
             }
-            CardCheckTimer.Enabled = true;
+            CardCheckTimer.Enabled = Connected;
         }
 
         private byte[] lastTransfer;
@@ -509,8 +509,8 @@ namespace IOT.RFID.USB {
         }
 
         public void Dispose() {
-            // Close runs only while a device is attached.
-            if (this.IsOpen) { this.Close(); }
+            // Close runs only while a device is attached; a detached device is still closed.
+            if (this.IsOpen) { this.Close(); } else { base.close(); }
         }
     }
 
