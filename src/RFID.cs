@@ -130,15 +130,15 @@ namespace IOT.RFID.Serial {
                 Write(SoftwareVersion, 0, SoftwareVersion.Length);
 
                 // Discard STX
-                var prefix = ReadByte();
-                prefix = ReadByte();
+                ReadByte();
+                var length = ReadByte();
                 
                 // The checksum is the XOR of the length byte and every payload byte, and it must
                 // equal the byte that follows them. For a length of 3 with payload a, b, c, the
                 // trailing byte must equal 3 ^ a ^ b ^ c.
-                var checksum = prefix;
+                var checksum = length;
                 
-                for (var i = 0; i < prefix; i++) {
+                for (var i = 0; i < length; i++) {
                     checksum ^= ReadByte();
                 }
 
