@@ -341,7 +341,7 @@ namespace IOT.RFID.USB {
                     }
                     // Only the low 16 bits are reported, so IDs that differ only above bit 15
                     // compare equal.
-                    id = (int) (realId & 0xffff);
+                    id = realId & 0xffff;
                 }
             }
             return id;
